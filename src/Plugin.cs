@@ -305,6 +305,7 @@ namespace EffectsControl
                 Logger.LogError(
                     "EffectsControl patches failed; original visuals retained. " +
                     error);
+                return;
             }
 
             Logger.LogInfo("EffectsControl 1.1.0: weapon and magic shield visual controls ready.");
