@@ -128,30 +128,12 @@ namespace EffectsControl
             }
         }
 
+        /// <summary>
+        /// Original options give every recorded value back, skipping what is already destroyed.
+        /// </summary>
         public void Dispose()
         {
-            if (root)
-                root.transform.localScale = scale;
-            foreach (var values in lights)
-                if (values.Light)
-                    Write(values, values.Intensity, values.Color);
-            foreach (var values in materials)
-            {
-                if (!values.Material)
-                    continue;
-                values.Material.color = values.Color;
-                if (values.Emissive)
-                    values.Material.SetColor(EmissionColor, values.Emission);
-            }
-            foreach (var values in particles)
-            {
-                if (!values.System)
-                    continue;
-                var main = values.System.main;
-                main.startSizeMultiplier = values.StartSize;
-                var emission = values.System.emission;
-                emission.rateOverTimeMultiplier = values.Rate;
-            }
+            Apply(VisualOptions.Original());
         }
 
         private static void Write(LightValues values, float intensity, Color color)
