@@ -308,7 +308,8 @@ namespace EffectsControl
                 return;
             }
 
-            Logger.LogInfo("EffectsControl 1.1.0: weapon and magic shield visual controls ready.");
+            Logger.LogInfo(PluginName + " " + PluginVersion +
+                ": weapon and magic shield visual controls ready.");
         }
 
         internal void RequestCatalog()
